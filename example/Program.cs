@@ -22,7 +22,7 @@ namespace TalmeNix.Example {
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit") {
                 string[] words = line.Split(' ');
-                string rest(int from) { return string.Join(" ", words, from, words.Length - from); }
+                string Rest(int from) { return string.Join(" ", words, from, words.Length - from); }
                 lock (gate) {
                     try {
                         switch (words[0]) {
@@ -33,11 +33,11 @@ namespace TalmeNix.Example {
                                 port?.Close();
                                 port = new TcpClient(words[1], int.Parse(words[2]));
                                 driver.OpenSerial(); break;
-                            case "send" when words.Length >= 2: driver.Send(words[1], rest(2)); break;
+                            case "send" when words.Length >= 2: driver.Send(words[1], Rest(2)); break;
                             case "refresh" when words.Length == 1: driver.Refresh(); break;
                             case "poll" when words.Length == 2: driver.SetPoll(ushort.Parse(words[1])); break;
-                            case "get" when words.Length >= 2: Console.WriteLine(driver.Get(rest(1))); break;
-                            case "part" when words.Length >= 4: Console.WriteLine(driver.GetPart(rest(3), ushort.Parse(words[1]), ushort.Parse(words[2]))); break;
+                            case "get" when words.Length >= 2: Console.WriteLine(driver.Get(Rest(1))); break;
+                            case "part" when words.Length >= 4: Console.WriteLine(driver.GetPart(Rest(3), ushort.Parse(words[1]), ushort.Parse(words[2]))); break;
                             case "status" when words.Length == 1:
                                 Console.WriteLine("Online: " + driver.Online + "\nQueueDepth: " + driver.QueueDepth + "\nResult: " + driver.Result +
                                     "\nLastReply: " + driver.LastReply + "\nLastAction: " + driver.LastAction + "\nLastError: " + driver.LastError +
@@ -65,8 +65,10 @@ namespace TalmeNix.Example {
                         NetworkStream net = port.GetStream();
                         string hex = driver.PollSerialTx();
                         if (hex != "") net.Write(Convert.FromHexString(hex));
-                        byte[] buffer = new byte[4096];
-                        if (net.DataAvailable) driver.ReceiveSerialHex(Convert.ToHexString(buffer, 0, net.Read(buffer)));
+                        if (net.DataAvailable) {
+                            byte[] buffer = new byte[4096];
+                            driver.ReceiveSerialHex(Convert.ToHexString(buffer, 0, net.Read(buffer)));
+                        }
                     }
                 } catch (System.IO.IOException) { port = null; }
                 if (driver.Result != shown) Console.WriteLine("result: " + (shown = driver.Result));
