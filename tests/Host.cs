@@ -77,9 +77,9 @@ namespace TalmeNix.Tests {
                 while ((count = await net.ReadAsync(buffer, 0, buffer.Length)) > 0) {
                     var answers = new List<string>();
                     lock (commands) {
-                        received.Append(Encoding.Latin1.GetString(buffer, 0, count));
-                        for (int end; (end = received.ToString().IndexOf('!', start)) >= 0; start = end + 1) {
-                            string wire = received.ToString(start, end + 1 - start);
+                        string text = received.Append(Encoding.Latin1.GetString(buffer, 0, count)).ToString();
+                        for (int end; (end = text.IndexOf('!', start)) >= 0; start = end + 1) {
+                            string wire = text.Substring(start, end + 1 - start);
                             commands.Add(wire);
                             answers.Add(Answer(wire));
                         }

@@ -37,8 +37,9 @@ namespace TalmeNix.Stubs {
                         command.Clear();
                         var reply = new StringBuilder(text + "!\r\n");
                         if (text.StartsWith("s ", StringComparison.Ordinal)) {
-                            state.Add(text.Substring(2));
-                            reply.Append(text.Substring(2) + "\r\n");
+                            string kept = text.Substring(2);
+                            state.Add(kept);
+                            reply.Append(kept + "\r\n");
                         } else if (text.StartsWith("r ", StringComparison.Ordinal)) {
                             foreach (string line in state) reply.Append(line + "\r\n");
                             if (state.Count == 0) reply.Append("none\r\n");
