@@ -144,7 +144,7 @@ namespace TalmeNix {
         public string GetPart(string key, ushort offset, ushort count) {
             string text = Get(key);
             if (offset >= text.Length) return "";
-            return text.Substring(offset, Math.Min((int)count, text.Length - offset));
+            return text.Substring(offset, Math.Min(count, text.Length - offset));
         }
 
         /// <summary>
