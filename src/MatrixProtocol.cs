@@ -207,13 +207,9 @@ namespace TalmeNix
                     // The family value picks the cap by position. Example: family 2 allows 0..12.
                     return Bounded(raw, 0, caps[int.Parse(values["family"], Invariant) - 1]);
                 case "edid":
-                {
-                    string value = raw;
                     // Examples: model 44 (4 outputs) allows 1..21, model 88 allows 1..31, and
                     // model 124 allows 1..36.
-                    int min = 1, max = extended ? 20 + Math.Min(16, controllerOutputs) : controllerOutputs == 4 ? 21 : 31;
-                    return Bounded(value, min, max);
-                }
+                    return Bounded(raw, 1, extended ? 20 + Math.Min(16, controllerOutputs) : controllerOutputs == 4 ? 21 : 31);
                 case "enum":
                     string[] options = command.Options;
                     for (int index = 0; index < options.Length; index++)
