@@ -172,7 +172,7 @@ namespace TalmeNix
             // Others use model/10 and allow 8. Example: 160 gives 60 outputs and 44 gives 4.
             bool extended = model >= 100;
             int controllerOutputs = extended ? model - 100 : model / 10;
-            int maxScreens = extended ? 64 : 8;
+            int maxPresets = extended ? 64 : 8;
             switch (kind)
             {
                 case "input": case "output":
@@ -198,7 +198,7 @@ namespace TalmeNix
                 case "card":
                     return Bounded(raw, 1, 4);
                 case "preset":
-                    return Bounded(raw, 1, maxScreens);
+                    return Bounded(raw, 1, maxPresets);
                 case "controlid":
                     // Zero-padded to three digits: "7" becomes "007".
                     return Integer(raw, 0, 999).ToString("D3", Invariant);
