@@ -93,8 +93,6 @@ namespace TalmeNix {
         /// </summary>
         enum TelnetState { Text, Command, Option, Sub, SubCommand }
 
-        #region Synchronous API
-
         /// <summary>
         /// Returned as 1 or 0 instead of bool so callers that only take integer signals can read
         /// it.
@@ -624,7 +622,5 @@ namespace TalmeNix {
             }
             reports[key] = value; reportChars += value.Raw.Length;
         }
-
-        #endregion
     }
 }
